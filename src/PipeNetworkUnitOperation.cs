@@ -577,7 +577,7 @@ namespace WELNOLIO.UnitOperations
 			{
 				// With throwOnError set to true, an unknown type name throws here instead of
 				// returning null.
-				var type = GraphicObject.GetType().Assembly.GetType(xel.Element("Type").Value, true);
+				var type = typeof(GraphicObject).Assembly.GetType(xel.Element("Type").Value, true);
 				if (type != null && (type.IsAbstract || !typeof(GraphicObject).IsAssignableFrom(type)))
 				{
 					throw new Exception($"[{ComponentName}] Invalid network graphic object type: {xel.Element("Type").Value}");
@@ -770,6 +770,11 @@ namespace WELNOLIO.UnitOperations
 			var nodes = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Node).Select(x3 => (Node)x3).ToList();
 			var equipment = NetworkObjects.Values.ToList().Select(x => (ISimulationObject)x).Where(x2 => ((INetworkObject)x2).NetworkObjType != NetworkObjectType.Node && ((INetworkObject)x2).NetworkObjType != NetworkObjectType.FlowSheetObject && ((INetworkObject)x2).NetworkObjType != NetworkObjectType.Sink).ToList();
 
+			foreach (Source so in inlets)
+			{
+				xel2.Add(((MaterialStream)FlowSheet.SimulationObjects[so.AssociatedMaterialStream]).SaveData());
+			}
+
 			var limits = GetLimits();
 
 			// maxP and maxW scale pressures and flows to about order one. The 1.5 factor leaves
@@ -788,7 +793,6 @@ namespace WELNOLIO.UnitOperations
 				foreach (Source so in inlets)
 				{
 					var ms = (MaterialStream)FlowSheet.SimulationObjects[so.AssociatedMaterialStream];
-					xel2.Add(ms.SaveData());
 					// The first source is cloned rather than used directly, so Add never modifies
 					// a flowsheet stream.
 					if (totalinlet == null) totalinlet = (MaterialStream)ms.CloneXML();
@@ -1068,6 +1072,10 @@ namespace WELNOLIO.UnitOperations
 			}
 			catch (Exception ex)
 			{
+				// The network is rebuilt from the snapshot, so the objects of the failed solve go.
+				NetworkObjects.Clear();
+				NetworkGraphicObjects.Clear();
+				DiagramSurface.DrawingObjects.Clear();
 				LoadData(xel);
 				int c = 0;
 				foreach (Source so in inlets)

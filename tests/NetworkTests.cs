@@ -1,0 +1,173 @@
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using WELNOLIO.Thermodynamics.Streams;
+using WELNOLIO.UnitOperations;
+using WELNOLIO.UnitOperations.PipeNetwork.Blocks;
+using WELNOLIO.UnitOperations.PipeNetwork.Classes;
+using Xunit;
+
+namespace PipeNetwork.Tests
+{
+    public class NetworkTests
+    {
+        /// <summary>Source (5 bar) -> node -> pipe -> node -> sink, methane fed at 1 kg/s as the first guess.</summary>
+        internal static (Rig rig, MaterialStream feed, MaterialStream product, Source so, Sink si) PipeChain(double sinkPressure)
+        {
+            var rig = new Rig();
+            var feed = rig.Stream("FEED", true, 0, 300, 5e5, 1.0, 0);
+            var product = rig.Stream("PRODUCT", false, 0, 300, 1e5, 0, 0);
+            var objs = rig.Chain("Source", "Node", "Pipe Segment", "Node", "Sink");
+            var so = (Source)objs[0];
+            var si = (Sink)objs[4];
+            so.AssociatedMaterialStream = "FEED";
+            so.PressureSpec = 5e5;
+            si.AssociatedMaterialStream = "PRODUCT";
+            si.PressureSpec = sinkPressure;
+            return (rig, feed, product, so, si);
+        }
+
+        static string Xml(MaterialStream ms) => new XElement("S", ms.SaveData()).ToString();
+
+        [Fact]
+        public void PipeChainSolvesToTheFlowWhosePipeDropMeetsTheSinkSpec()
+        {
+            var (rig, feed, product, _, _) = PipeChain(4.0e5);
+            rig.Uo.Calculate();
+            var flow = feed.GetMassFlow();
+            Assert.Equal(4.0e5, product.GetPressure(), 4.0e5 * 0.01);
+            Assert.Equal(flow, product.GetMassFlow(), 9);
+            Assert.True(flow > 1.2, $"flow {flow}");
+            // The host pipe's own calculation at the solved flow gives the product's pressure.
+            var outlet = new MaterialStream();
+            new WELNOLIO.UnitOperations.UnitOperations.Pipe().Calculate(new object[] { feed, outlet, null });
+            Assert.Equal(product.GetPressure(), outlet.GetPressure(), 1.0);
+            rig.Uo.Calculated = true;
+            Assert.Equal("Solved", rig.Uo.GetPropertyValue("Status"));
+            foreach (var p in new[] { "Mass Balance Residual", "Pressure Balance Residual", "Energy Balance Residual" })
+                Assert.True((double)rig.Uo.GetPropertyValue(p) < rig.Uo.SolverRelativeErrorTolerance, p);
+            Assert.False(rig.Uo.InitializeStreams);
+            rig.Uo.Calculate();
+            Assert.Equal(flow, feed.GetMassFlow(), flow * 0.02);
+            var lower = PipeChain(4.6e5);
+            lower.rig.Uo.Calculate();
+            Assert.True(lower.feed.GetMassFlow() < 0.8 * flow);
+        }
+
+        [Fact]
+        public void ANodeSplitsTheFlowBetweenTwoPipesSoThatBothSinksMeetTheirSpecs()
+        {
+            var rig = new Rig();
+            var feed = rig.Stream("FEED", true, 0, 300, 5e5, 1.0, 0);
+            var pa = rig.Stream("PA", false, 0, 300, 1e5, 0, 0);
+            var pb = rig.Stream("PB", false, 1, 300, 1e5, 0, 0);
+            var a = rig.Chain("Source", "Node", "Pipe Segment", "Node", "Sink");
+            var b = rig.Chain("Pipe Segment", "Node", "Sink");
+            rig.Link(a[1], 1, b[0], 0);
+            ((Source)a[0]).AssociatedMaterialStream = "FEED";
+            ((Source)a[0]).PressureSpec = 5e5;
+            ((Sink)a[4]).AssociatedMaterialStream = "PA";
+            ((Sink)b[2]).AssociatedMaterialStream = "PB";
+            ((Sink)a[4]).PressureSpec = ((Sink)b[2]).PressureSpec = 4.6e5;
+            ((Pipe)b[0]).BaseUnitOperation.Diameter = 0.08;
+            rig.Uo.Calculate();
+            Assert.Equal(4.6e5, pa.GetPressure(), 4.6e5 * 0.01);
+            Assert.Equal(4.6e5, pb.GetPressure(), 4.6e5 * 0.01);
+            Assert.True(pa.GetMassFlow() > pb.GetMassFlow());
+            Assert.Equal(feed.GetMassFlow(), pa.GetMassFlow() + pb.GetMassFlow(), feed.GetMassFlow() * 0.01);
+        }
+
+        [Theory]
+        [InlineData(NetworkSolver.Simplex)]
+        [InlineData(NetworkSolver.IPOPT)]
+        [InlineData(NetworkSolver.NewtonFull)]
+        [InlineData(NetworkSolver.NewtonSimplified)]
+        public void EachSolverSolvesThePipeChain(NetworkSolver solver)
+        {
+            var (rig, _, product, _, _) = PipeChain(4.0e5);
+            rig.Uo.Solver = solver;
+            rig.Uo.Calculate();
+            Assert.Equal(4.0e5, product.GetPressure(), 4.0e5 * 0.01);
+        }
+
+        [Theory]
+        [InlineData(BoundarySpecification.PressureAndMassFlow, "overspecified")]
+        [InlineData(BoundarySpecification.None, "underspecified")]
+        public void AWrongSpecCountStopsBeforeAnyStreamChanges(BoundarySpecification spec, string message)
+        {
+            var (rig, feed, product, so, _) = PipeChain(4.0e5);
+            so.BoundarySpec = spec;
+            string f0 = Xml(feed), p0 = Xml(product);
+            Assert.Contains(message, Assert.Throws<Exception>(() => rig.Uo.Calculate()).Message);
+            Assert.Equal(f0, Xml(feed));
+            Assert.Equal(p0, Xml(product));
+        }
+
+        [Fact]
+        public void AFailedSolveRestoresTheNetworkAndFeedAndRethrowsTheNodeMessage()
+        {
+            var (rig, feed, _, so, _) = PipeChain(4.0e5);
+            rig.Stream("FEED2", true, 1, 300, 5e5, 1.0, 0);
+            var so2 = rig.Add<Source>("Source");
+            so2.AssociatedMaterialStream = "FEED2";
+            so2.PressureSpec = 5e5;
+            rig.Link(so2, 0, rig.Uo.NetworkObjects.Values.OfType<Node>().First(n => n.IsConnectedToSource()), 1);
+            var before = new XElement("N", rig.Uo.SaveData()).ToString();
+            var f0 = Xml(feed);
+            var ex = Assert.Throws<Exception>(() => rig.Uo.Calculate());
+            Assert.Contains("must have the source as the single inlet object", ex.Message);
+            Assert.Equal(before, new XElement("N", rig.Uo.SaveData()).ToString());
+            Assert.Equal(6, rig.Uo.NetworkObjects.Count);
+            Assert.Equal(f0, Xml(feed));
+        }
+
+        [Fact]
+        public void UnpaidCalculateSaveAndCloneStopAtTheSubscriptionCheck()
+        {
+            var (rig, _, _, _, _) = PipeChain(4.0e5);
+            WELNOLIO.Support.Initialization.SetAccessLevel(0);
+            foreach (var act in new Action[] { () => rig.Uo.Calculate(), () => rig.Uo.SaveData(), () => rig.Uo.CloneXML() })
+                Assert.Contains("subscription", Assert.Throws<Exception>(act).Message);
+        }
+
+        [Fact]
+        public void CloneXmlKeepsObjectsSpecsConnectionsAndNodeStreams()
+        {
+            var (rig, _, _, _, _) = PipeChain(4.0e5);
+            rig.Uo.Calculate();
+            var clone = (PipeNetworkUnitOperation)rig.Uo.CloneXML();
+            Assert.Equal(rig.Uo.NetworkObjects.Keys.OrderBy(k => k), clone.NetworkObjects.Keys.OrderBy(k => k));
+            foreach (var obj in rig.Uo.NetworkObjects.Values)
+            {
+                var copy = clone.NetworkObjects[obj.Name];
+                Assert.Equal(obj.GetType(), copy.GetType());
+                Assert.Same(clone, ((INetworkObject)copy).Owner);
+                foreach (var prop in obj.GetDefaultProperties())
+                    Assert.Equal(obj.GetPropertyValue(prop), copy.GetPropertyValue(prop));
+                Assert.Equal(Links(obj), Links(copy));
+                if (obj is Node n)
+                    foreach (var side in new[] { Tuple.Create(n.InletMaterialStreams, ((Node)copy).InletMaterialStreams), Tuple.Create(n.OutletMaterialStreams, ((Node)copy).OutletMaterialStreams) })
+                    {
+                        Assert.Equal(side.Item1.Keys, side.Item2.Keys);
+                        foreach (var k in side.Item1.Keys)
+                            Assert.Equal(Xml(side.Item1[k]), Xml(side.Item2[k]));
+                    }
+            }
+            var data = rig.Uo.SaveData();
+            data.Single(x => x.Name == "NetworkObjects").Elements().First().Element("Type").Value = "System.String";
+            Assert.Contains("Invalid network object type", Assert.Throws<Exception>(() => new PipeNetworkUnitOperation().LoadData(data)).Message);
+        }
+
+        static string Links(WELNOLIO.Interfaces.ISimulationObject obj) => string.Join(";", obj.GraphicObject.InputConnectors.Concat(obj.GraphicObject.OutputConnectors).Where(c => c.IsAttached)
+            .Select(c => $"{c.AttachedConnector.AttachedFrom.Name}:{c.AttachedConnector.AttachedFromConnectorIndex}>{c.AttachedConnector.AttachedTo.Name}:{c.AttachedConnector.AttachedToConnectorIndex}"));
+
+        [Fact]
+        public void BothOrderingsListAChainUpstreamFirstWithoutSourcesAndSinks()
+        {
+            var (rig, _, _, _, _) = PipeChain(4.0e5);
+            var expected = rig.Uo.NetworkObjects.Values.Where(o => !(o is Source || o is Sink)).Select(o => o.GraphicObject.Tag).ToList();
+            Assert.Equal(expected, rig.Uo.OrderObjectsForCalculation().Select(o => o.GraphicObject.Tag));
+            Assert.Equal(expected, rig.Uo.OrderObjectsForCalculation0().Select(o => o.GraphicObject.Tag));
+        }
+    }
+}
