@@ -162,6 +162,21 @@ namespace PipeNetwork.Tests
             .Select(c => $"{c.AttachedConnector.AttachedFrom.Name}:{c.AttachedConnector.AttachedFromConnectorIndex}>{c.AttachedConnector.AttachedTo.Name}:{c.AttachedConnector.AttachedToConnectorIndex}"));
 
         [Fact]
+        public void TheShippedSampleNetworkLoadsAndSolves()
+        {
+            var rig = new Rig();
+            var feed = rig.Stream("FEED", true, 0, 300, 5e5, 1.0, 0);
+            var product = rig.Stream("PRODUCT", false, 0, 300, 1e5, 0, 0);
+            var file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/network.xml");
+            rig.Uo.LoadData(XDocument.Load(file).Root.Elements().ToList());
+            Assert.Equal("Source 1>Node 1>Pipe Segment 1>Node 2>Compressor 1>Node 3>Sink 1", string.Join(">", rig.Uo.NetworkObjects.Values.Select(o => o.GraphicObject.Tag)));
+            Assert.Equal("SRC:0>N1:0", Links(rig.Uo.NetworkObjects["SRC"]));
+            rig.Uo.Calculate();
+            Assert.Equal(5.5e5, product.GetPressure(), 5.5e5 * 0.01);
+            Assert.Equal(feed.GetMassFlow(), product.GetMassFlow(), 9);
+        }
+
+        [Fact]
         public void BothOrderingsListAChainUpstreamFirstWithoutSourcesAndSinks()
         {
             var (rig, _, _, _, _) = PipeChain(4.0e5);
