@@ -134,6 +134,7 @@ namespace PipeNetwork.Tests
         public void CloneXmlKeepsObjectsSpecsConnectionsAndNodeStreams()
         {
             var (rig, _, _, _, _) = PipeChain(4.0e5);
+            rig.Uo.NetworkObjects.Values.OfType<Pipe>().Single().BaseUnitOperation.Length = 150;
             rig.Uo.Calculate();
             var clone = (PipeNetworkUnitOperation)rig.Uo.CloneXML();
             Assert.Equal(rig.Uo.NetworkObjects.Keys.OrderBy(k => k), clone.NetworkObjects.Keys.OrderBy(k => k));
@@ -142,16 +143,9 @@ namespace PipeNetwork.Tests
                 var copy = clone.NetworkObjects[obj.Name];
                 Assert.Equal(obj.GetType(), copy.GetType());
                 Assert.Same(clone, ((INetworkObject)copy).Owner);
-                foreach (var prop in obj.GetDefaultProperties())
-                    Assert.Equal(obj.GetPropertyValue(prop), copy.GetPropertyValue(prop));
+                // Every setting, the wrapped pipe's included, and every node stream.
+                Assert.Equal(new XElement("O", obj.SaveData()).ToString(), new XElement("O", copy.SaveData()).ToString());
                 Assert.Equal(Links(obj), Links(copy));
-                if (obj is Node n)
-                    foreach (var side in new[] { Tuple.Create(n.InletMaterialStreams, ((Node)copy).InletMaterialStreams), Tuple.Create(n.OutletMaterialStreams, ((Node)copy).OutletMaterialStreams) })
-                    {
-                        Assert.Equal(side.Item1.Keys, side.Item2.Keys);
-                        foreach (var k in side.Item1.Keys)
-                            Assert.Equal(Xml(side.Item1[k]), Xml(side.Item2[k]));
-                    }
             }
             var data = rig.Uo.SaveData();
             data.Single(x => x.Name == "NetworkObjects").Elements().First().Element("Type").Value = "System.String";
