@@ -1,7 +1,6 @@
 // Stand-in for the host's shared classes: the simulation object base classes, the XML
 // serializer, the global settings and the subscription check (Support.Initialization).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

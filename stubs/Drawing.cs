@@ -58,10 +58,11 @@ namespace WELNOLIO.Drawing.SkiaSharp.GraphicObjects
 
         public virtual void Draw(object canvas)
         {
-            using (var paint = new SKPaint { Color = SKColors.Black, IsStroke = true, IsAntialias = true })
+            using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true, TextSize = 10 })
             {
+                ((SKCanvas)canvas).DrawText(Tag, X, Y + Height + 12, paint);
+                paint.IsStroke = true;
                 ((SKCanvas)canvas).DrawRect(X, Y, Width, Height, paint);
-                ((SKCanvas)canvas).DrawText(Tag, X, Y + Height + 12, new SKPaint { Color = SKColors.Black, TextSize = 10 });
             }
         }
 

@@ -246,7 +246,6 @@ namespace WELNOLIO.UnitOperations.UnitOperations
             var a = (object[])args;
             MaterialStream inlet = (MaterialStream)a[0], outlet = (MaterialStream)a[1];
             double P1 = inlet.GetPressure(), P = CalcMode == CalculationMode.Delta_P ? P1 + DeltaP : Pout;
-            inlet.Calculate();
             double w = (P - P1) / inlet.GetPhase("Overall").Properties.density.GetValueOrDefault() / (Efficiency / 100);
             SetOutlet(inlet, outlet, P, inlet.GetMassEnthalpy() + w);
             DeltaP = P - P1;

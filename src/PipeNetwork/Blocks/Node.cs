@@ -135,10 +135,10 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
 
         public override bool LoadData(List<XElement> data)
         {
-            foreach (var list in new[] { InletMaterialStreams, OutletMaterialStreams })
+            foreach (var name in new[] { "InletMaterialStreams", "OutletMaterialStreams" })
             {
+                var list = name == "InletMaterialStreams" ? InletMaterialStreams : OutletMaterialStreams;
                 list.Clear();
-                var name = list == InletMaterialStreams ? "InletMaterialStreams" : "OutletMaterialStreams";
                 foreach (var xel in data.Where(x => x.Name == name).SelectMany(x => x.Elements()))
                 {
                     var ms = new MaterialStream();

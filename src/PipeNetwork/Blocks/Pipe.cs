@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using WELNOLIO.UnitOperations.PipeNetwork.Classes;
 using WELNOLIO.Interfaces;
 
