@@ -45,6 +45,7 @@ static class Program
         var plugin = (IExternalUnitOperation)Activator.CreateInstance(typeof(PipeNetworkUnitOperation));
         var uo = (PipeNetworkUnitOperation)plugin.ReturnInstance(typeof(PipeNetworkUnitOperation).FullName);
         uo.Name = uo.Prefix + "1";
+        uo.ComponentName = uo.GetDisplayName();
         uo.PropertyPackage = package;
         uo.GraphicObject = new ExternalUnitOperationGraphic { Name = uo.Name, Tag = uo.Name, Owner = uo, Width = 100, Height = 100 };
         uo.GraphicObject.CreateConnectors(0, 0);

@@ -16,6 +16,15 @@ namespace WELNOLIO.SharedClasses.UnitOperations
 {
     public abstract class BaseClass : ISimulationObject
     {
+        /// <summary>
+        /// The host's JSON settings, set once: each object is written with its type where the
+        /// declared type is an interface, and shared references are kept.
+        /// </summary>
+        static BaseClass()
+        {
+            JsonConvert.DefaultSettings = () => new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, PreserveReferencesHandling = PreserveReferencesHandling.Objects };
+        }
+
         public string Name { get; set; } = "";
         public string ComponentName { get; set; } = "";
         public virtual string ComponentDescription { get; set; } = "";

@@ -195,19 +195,22 @@ namespace WELNOLIO.Thermodynamics.Streams
             return this;
         }
 
-        /// <summary>Takes the state of another stream and the compound flows of one of its phases.</summary>
+        /// <summary>
+        /// Takes the state of another stream and the compound flows of one of its phases. A phase
+        /// keeps the stream's temperature, so its enthalpy is its own cp * T.
+        /// </summary>
         public void AssignFromPhase(PhaseLabel phase, MaterialStream from)
         {
             var src = from.GetPhase(phase == PhaseLabel.Mixture ? "Overall" : phase.ToString());
             SetPressure(from.GetPressure());
             SetTemperature(from.GetTemperature());
-            SetMassEnthalpy(from.GetMassEnthalpy());
             foreach (var c in src.Compounds.Values)
             {
                 if (!Overall.Compounds.ContainsKey(c.Name)) Overall.Compounds[c.Name] = new Compound { Name = c.Name, ConstantProperties = c.ConstantProperties };
                 Overall.Compounds[c.Name].MassFlow = c.MassFlow;
             }
             Normalize(Overall);
+            SetMassEnthalpy(phase == PhaseLabel.Mixture ? from.GetMassEnthalpy() : PropertyPackages.PropertyPackage.HeatCapacity(Overall.Compounds.Values) * from.GetTemperature());
         }
 
         public override object CloneXML()

@@ -85,6 +85,8 @@ namespace PipeNetwork.Tests
             Assert.Equal(0.0, v["Water"].MassFlow.Value, 9);
             Assert.Equal(1.0, l["Water"].MassFlow.Value, 9);
             Assert.Equal(0.0, l["Methane"].MassFlow.Value, 9);
+            Assert.Equal(feed.GetTemperature(), vapour.GetTemperature(), 6);
+            Assert.Equal(feed.GetTemperature(), liquid.GetTemperature(), 6);
         }
 
         [Fact]

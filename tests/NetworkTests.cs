@@ -58,7 +58,7 @@ namespace PipeNetwork.Tests
         public void ANodeSplitsTheFlowBetweenTwoPipesSoThatBothSinksMeetTheirSpecs()
         {
             var rig = new Rig();
-            var feed = rig.Stream("FEED", true, 0, 300, 5e5, 1.0, 0);
+            var feed = rig.Stream("FEED", true, 0, 300, 5e5, 0.6, 0.4);
             var pa = rig.Stream("PA", false, 0, 300, 1e5, 0, 0);
             var pb = rig.Stream("PB", false, 1, 300, 1e5, 0, 0);
             var a = rig.Chain("Source", "Node", "Pipe Segment", "Node", "Sink");
@@ -75,6 +75,12 @@ namespace PipeNetwork.Tests
             Assert.Equal(4.6e5, pb.GetPressure(), 4.6e5 * 0.01);
             Assert.True(pa.GetMassFlow() > pb.GetMassFlow());
             Assert.Equal(feed.GetMassFlow(), pa.GetMassFlow() + pb.GetMassFlow(), feed.GetMassFlow() * 0.01);
+            // A tee does not separate: each outlet keeps the feed's composition and temperature.
+            foreach (var p in new[] { pa, pb })
+            {
+                Assert.Equal(0.6, p.GetPhase("Overall").Compounds["Methane"].MassFraction.Value, 3);
+                Assert.Equal(300, p.GetTemperature(), 1);
+            }
         }
 
         [Theory]
@@ -131,7 +137,7 @@ namespace PipeNetwork.Tests
         }
 
         [Fact]
-        public void CloneXmlKeepsObjectsSpecsConnectionsAndNodeStreams()
+        public void CloneXmlKeepsObjectsSpecsConnectionsAndNodeStreamsAndCloneJsonKeepsObjectsAndSettings()
         {
             var (rig, _, _, _, _) = PipeChain(4.0e5);
             rig.Uo.NetworkObjects.Values.OfType<Pipe>().Single().BaseUnitOperation.Length = 150;
@@ -147,6 +153,16 @@ namespace PipeNetwork.Tests
                 Assert.Equal(new XElement("O", obj.SaveData()).ToString(), new XElement("O", copy.SaveData()).ToString());
                 Assert.Equal(Links(obj), Links(copy));
             }
+            // The JSON clone keeps the solver settings, the network objects and their settings.
+            rig.Uo.Solver = NetworkSolver.IPOPT;
+            var comp = rig.Add<Compressor>("Compressor");
+            comp.BaseUnitOperation.POut = 7e5;
+            Assert.Equal(7e5, ((Compressor)comp.CloneJSON()).BaseUnitOperation.POut);
+            var json = (PipeNetworkUnitOperation)rig.Uo.CloneJSON();
+            Assert.Equal(NetworkSolver.IPOPT, json.Solver);
+            Assert.Equal(rig.Uo.NetworkObjects.Select(p => (p.Key, p.Value.GetType())), json.NetworkObjects.Select(p => (p.Key, p.Value.GetType())));
+            Assert.Equal(150, ((Pipe)json.NetworkObjects.Values.Single(o => o is Pipe)).BaseUnitOperation.Length);
+            Assert.Equal(7e5, ((Compressor)json.NetworkObjects[comp.Name]).BaseUnitOperation.POut);
             var data = rig.Uo.SaveData();
             data.Single(x => x.Name == "NetworkObjects").Elements().First().Element("Type").Value = "System.String";
             Assert.Contains("Invalid network object type", Assert.Throws<Exception>(() => new PipeNetworkUnitOperation().LoadData(data)).Message);

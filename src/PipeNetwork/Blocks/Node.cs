@@ -73,8 +73,8 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
 
         /// <summary>
         /// Mass and enthalpy add up and the lowest inlet pressure wins. A single outlet takes the
-        /// mixture; several outlets keep the flows that the solver gave them and take the
-        /// mixture's pressure and specific enthalpy.
+        /// mixture; several outlets take the mixture's composition, pressure and specific
+        /// enthalpy, and keep only the total mass flow that the solver gave them.
         /// </summary>
         public override void Calculate(object args = null)
         {
@@ -88,9 +88,9 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
             foreach (var ms in OutletMaterialStreams.Values)
             {
                 Owner.SetupStreamForCalc(ms);
-                if (OutletMaterialStreams.Count == 1) ms.AssignFromPhase(PhaseLabel.Mixture, mix);
-                ms.SetPressure(mix.GetPressure());
-                ms.SetMassEnthalpy(mix.GetMassEnthalpy());
+                var flow = ms.GetMassFlow();
+                ms.AssignFromPhase(PhaseLabel.Mixture, mix);
+                if (OutletMaterialStreams.Count > 1) ms.SetMassFlow(flow);
                 ms.SpecType = StreamSpec.Pressure_and_Enthalpy;
                 ms.Calculate();
             }
