@@ -227,8 +227,9 @@ namespace WELNOLIO.UnitOperations
 			if (Image == null)
 			{
 				ImagePath = System.IO.Path.GetTempFileName();
-				var drwBmp = new System.Drawing.Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("WELNOLIO.UnitOperations.PipeNetwork.Resources.pipe-network.png"));
-				drwBmp.Save(ImagePath);
+				using (var res = Assembly.GetExecutingAssembly().GetManifestResourceStream("WELNOLIO.UnitOperations.PipeNetwork.Resources.pipe-network.png"))
+				using (var drwBmp = new System.Drawing.Bitmap(res))
+					drwBmp.Save(ImagePath);
 				using (var fs = new System.IO.FileStream(ImagePath, FileMode.Open))
 				{
 					using (var bitmap = SKBitmap.Decode(fs))
@@ -533,10 +534,10 @@ namespace WELNOLIO.UnitOperations
 				obj = (ISimulationObject)Activator.CreateInstance(objtype);
 				var go = NetworkGraphicObjects.Values.Cast<IGraphicObject>().Where(x => x.Name == id).FirstOrDefault();
 				obj.GraphicObject = go;
-				go.Owner = obj;
 				((INetworkObject)obj).Owner = this;
 				if (go != null)
 				{
+					go.Owner = obj;
 					((ICustomXMLSerialization)obj).LoadData(xel.Elements().ToList());
 				}
 				NetworkObjects.Add(obj.Name, obj);
@@ -942,12 +943,12 @@ namespace WELNOLIO.UnitOperations
 							varsmax.Add(2.0 * s0.GetPressure() / maxP);
 							break;
 						case BoundarySpecification.None:
-							vars.Add(s0.GetPressure() / maxP);
-							varsmin.Add(0.1 * s0.GetPressure() / maxP);
-							varsmax.Add(2.0 * s0.GetPressure() / maxP);
 							vars.Add(s0.GetMassFlow() / maxW);
 							varsmin.Add(0.0);
 							varsmax.Add(2.0 * s0.GetMassFlow() / maxW);
+							vars.Add(s0.GetPressure() / maxP);
+							varsmin.Add(0.1 * s0.GetPressure() / maxP);
+							varsmax.Add(2.0 * s0.GetPressure() / maxP);
 							break;
 					}
 				}
@@ -1601,7 +1602,7 @@ namespace WELNOLIO.UnitOperations
 			do
 			{
 				j += 1;
-				if (dictionary[j - 1].Count <= 0)
+				if (dictionary[j - 1].Count <= 0 || k > 1000)
 					break;
 				dictionary.Add(j, new List<string>());
 				foreach (string nstr1 in dictionary[j - 1])
@@ -1656,7 +1657,7 @@ namespace WELNOLIO.UnitOperations
 			do
 			{
 				j += 1;
-				if (objectorder[j - 1].Count <= 0)
+				if (objectorder[j - 1].Count <= 0 || k > 1000)
 					break;
 				objectorder.Add(j, new List<string>());
 				c2 = j;
@@ -1668,7 +1669,8 @@ namespace WELNOLIO.UnitOperations
 						{
 							objectorder[j].Add(cp.AttachedConnector.AttachedFrom.Name);
 							// k counts links recorded. Past 1000, the remaining connectors of the
-							// current object are skipped.
+							// current object are skipped and the walk ends, so a loop of connected
+							// objects cannot keep it going.
 							k += 1;
 							if (k > 1000) break;
 						}

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using WELNOLIO.Thermodynamics.Streams;
 using WELNOLIO.UnitOperations;
@@ -52,6 +53,18 @@ namespace PipeNetwork.Tests
             var lower = PipeChain(4.6e5);
             lower.rig.Uo.Calculate();
             Assert.True(lower.feed.GetMassFlow() < 0.8 * flow);
+            // A source with no spec takes its pressure and flow from the solve. The product still
+            // holds an earlier 4 kg/s, so the flow and pressure variables scale differently.
+            var free = PipeChain(4.0e5);
+            free.so.BoundarySpec = BoundarySpecification.None;
+            free.si.BoundarySpec = BoundarySpecification.PressureAndMassFlow;
+            free.si.MassFlowSpec = 1.5;
+            free.product.GetPhase("Overall").Compounds["Methane"].MassFlow = 4.0;
+            free.product.Calculate();
+            free.rig.Uo.Calculate();
+            Assert.Equal(5.0e5, free.feed.GetPressure(), 5.0e5 * 0.02);
+            Assert.Equal(1.5, free.product.GetMassFlow(), 1.5 * 0.01);
+            Assert.Equal(4.0e5, free.product.GetPressure(), 4.0e5 * 0.01);
         }
 
         [Fact]
@@ -187,12 +200,26 @@ namespace PipeNetwork.Tests
         }
 
         [Fact]
-        public void BothOrderingsListAChainUpstreamFirstWithoutSourcesAndSinks()
+        public async Task BothOrderingsListAChainUpstreamFirstWithoutSourcesAndSinksAndEndOnARing()
         {
             var (rig, _, _, _, _) = PipeChain(4.0e5);
             var expected = rig.Uo.NetworkObjects.Values.Where(o => !(o is Source || o is Sink)).Select(o => o.GraphicObject.Tag).ToList();
             Assert.Equal(expected, rig.Uo.OrderObjectsForCalculation().Select(o => o.GraphicObject.Tag));
             Assert.Equal(expected, rig.Uo.OrderObjectsForCalculation0().Select(o => o.GraphicObject.Tag));
+            // A ring main whose recycle takes the first ports of both of its nodes: both walks end
+            // and list every object of it.
+            var ring = new Rig();
+            var a = ring.Chain("Source", "Node", "Pipe Segment");
+            var b = ring.Chain("Node", "Pipe Segment", "Node", "Pipe Segment");
+            var c = ring.Chain("Pipe Segment", "Node", "Sink");
+            ring.Link(a[2], 0, b[0], 1);
+            ring.Link(b[3], 0, b[0], 0);
+            ring.Link(b[2], 1, c[0], 0);
+            var walks = Task.Run(() => (ring.Uo.OrderObjectsForCalculation(), ring.Uo.OrderObjectsForCalculation0()));
+            Assert.Same(walks, await Task.WhenAny(walks, Task.Delay(10000)));
+            var (forward, backward) = await walks;
+            Assert.Equal(8, forward.Distinct().Count());
+            Assert.Equal(8, backward.Distinct().Count());
         }
     }
 }

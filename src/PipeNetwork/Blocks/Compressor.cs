@@ -163,8 +163,8 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
             // connector already being present.
             if (GraphicObject.OutputConnectors.Count == 1)
             {
-                GraphicObject.OutputConnectors[0].Position = new DrawingTools.Point.Point(x + height, y + width / 2);
-                GraphicObject.InputConnectors[0].Position = new DrawingTools.Point.Point(x, y + width / 2);
+                GraphicObject.OutputConnectors[0].Position = new DrawingTools.Point.Point(x + width, y + height / 2);
+                GraphicObject.InputConnectors[0].Position = new DrawingTools.Point.Point(x, y + height / 2);
                 GraphicObject.OutputConnectors[0].ConnectorName = "Outlet Port";
                 GraphicObject.InputConnectors[0].ConnectorName = "Inlet Port";
             }
