@@ -142,7 +142,7 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
             // The copy goes through SaveData/LoadData, so the wrapped operation's settings travel
             // with it.
             var obj = new Compressor();
-            ((ICustomXMLSerialization)obj).LoadData(this.SaveData());
+            obj.LoadData(SaveData());
             return obj;
         }
 
@@ -533,14 +533,14 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
                 }
             });
 
-            var initpage = new Eto.Forms.DocumentPage()
+            var propertiespage = new Eto.Forms.DocumentPage()
             {
                 Text = "Properties",
                 Content = new Eto.Forms.Scrollable { Content = layout },
                 Closable = false
             };
 
-            tabs.Pages.Add(initpage);
+            tabs.Pages.Add(propertiespage);
 
             var connectionslayout = UI.Shared.Common.GetDefaultContainer();
             new Editors.ConnectionsEditor(this, Owner, connectionslayout);
@@ -558,8 +558,6 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
             // connector 0 to be attached to Node objects.
             if (Calculated)
             {
-                var resultslayout = UI.Shared.Common.GetDefaultContainer();
-
                 var inputnode = (Node)this.GraphicObject.InputConnectors[0].AttachedConnector.AttachedFrom.Owner;
                 var outputnode = (Node)this.GraphicObject.OutputConnectors[0].AttachedConnector.AttachedTo.Owner;
 
@@ -570,52 +568,52 @@ namespace WELNOLIO.UnitOperations.PipeNetwork.Blocks
                 // their values.
                 BaseUnitOperation.SetFlowsheet(Owner.FlowSheet);
 
-                var layout2 = new Eto.Forms.TableLayout();
+                var compressorlayout = new Eto.Forms.TableLayout();
 
-                var resobj2 = new UI.Desktop.Editors.Results(BaseUnitOperation, layout2);
+                new UI.Desktop.Editors.Results(BaseUnitOperation, compressorlayout);
 
                 Owner.SetupStreamForCalc(inletstr);
                 Owner.SetupStreamForCalc(outletstr);
 
-                var layout3 = new Eto.Forms.TableLayout();
+                var inletlayout = new Eto.Forms.TableLayout();
 
-                var resobj3 = new UI.Desktop.Editors.Results(inletstr, layout3);
+                new UI.Desktop.Editors.Results(inletstr, inletlayout);
 
-                var layout4 = new Eto.Forms.TableLayout();
+                var outletlayout = new Eto.Forms.TableLayout();
 
-                var resobj4 = new UI.Desktop.Editors.Results(outletstr, layout4);
+                new UI.Desktop.Editors.Results(outletstr, outletlayout);
 
-                var resultstabs2 = new Eto.Forms.DocumentControl { AllowReordering = false };
+                var resultstabs = new Eto.Forms.DocumentControl { AllowReordering = false };
 
-                resultstabs2.Pages.Add(new Eto.Forms.DocumentPage()
+                resultstabs.Pages.Add(new Eto.Forms.DocumentPage()
                 {
                     Text = "Compressor",
                     Closable = false,
-                    Content = new Eto.Forms.Scrollable { Content = layout2 }
+                    Content = new Eto.Forms.Scrollable { Content = compressorlayout }
                 });
 
-                resultstabs2.Pages.Add(new Eto.Forms.DocumentPage()
+                resultstabs.Pages.Add(new Eto.Forms.DocumentPage()
                 {
                     Text = "Inlet Stream",
                     Closable = false,
-                    Content = new Eto.Forms.Scrollable { Content = layout3 }
+                    Content = new Eto.Forms.Scrollable { Content = inletlayout }
                 });
 
-                resultstabs2.Pages.Add(new Eto.Forms.DocumentPage()
+                resultstabs.Pages.Add(new Eto.Forms.DocumentPage()
                 {
                     Text = "Outlet Stream",
                     Closable = false,
-                    Content = new Eto.Forms.Scrollable { Content = layout4 }
+                    Content = new Eto.Forms.Scrollable { Content = outletlayout }
                 });
 
-                var specpage2 = new Eto.Forms.DocumentPage()
+                var resultspage = new Eto.Forms.DocumentPage()
                 {
                     Text = "Results",
-                    Content = resultstabs2,
+                    Content = resultstabs,
                     Closable = false
                 };
 
-                tabs.Pages.Add(specpage2);
+                tabs.Pages.Add(resultspage);
 
             }
 
