@@ -35,7 +35,6 @@ using WELNOLIO.SharedClasses.UnitOperations;
 using WELNOLIO.MathOps.MathEx.Optimization;
 using Cureos.Numerics;
 using WELNOLIO.Support;
-using Thermostuff = WELNOLIO.Thermodynamics;
 using System.Xml.Linq;
 using System.Reflection;
 
@@ -51,7 +50,7 @@ namespace WELNOLIO.UnitOperations
 		double preverror = 0, totalerror = 0, mbal = 0, pbal = 0, ebal = 0, maxP = 0, minP = 1.0E+20, maxW = 0;
 		int iteration = 0;
 		bool jacobian = false;
-		List<ISimulationObject> orderedlist = default(List<ISimulationObject>);
+		List<ISimulationObject> orderedlist;
 
 		public GraphicsSurface DiagramSurface;
 		public Dictionary<string, ISimulationObject> NetworkObjects { get; set; }
@@ -187,10 +186,10 @@ namespace WELNOLIO.UnitOperations
 				}
 				else
 				{
-					var port0 = new WELNOLIO.Drawing.SkiaSharp.GraphicObjects.ConnectionPoint() { Position = new WELNOLIO.DrawingTools.Point.Point(x, y + (i + 1) / 10f * h), Type = WELNOLIO.Interfaces.Enums.GraphicObjects.ConType.ConIn, Direction = WELNOLIO.Interfaces.Enums.GraphicObjects.ConDir.Right, ConnectorName = "Inlet Port #" + (i + 1) };
-					GraphicObject.InputConnectors.Add(port0);
-					var port1 = new WELNOLIO.Drawing.SkiaSharp.GraphicObjects.ConnectionPoint() { Position = new WELNOLIO.DrawingTools.Point.Point(x + w, y + (i + 1) / 10f * h), Type = WELNOLIO.Interfaces.Enums.GraphicObjects.ConType.ConOut, Direction = WELNOLIO.Interfaces.Enums.GraphicObjects.ConDir.Right, ConnectorName = "Outlet Port #" + (i + 1) };
-					GraphicObject.OutputConnectors.Add(port1);
+					var inletport = new ConnectionPoint() { Position = new WELNOLIO.DrawingTools.Point.Point(x, y + (i + 1) / 10f * h), Type = ConType.ConIn, Direction = ConDir.Right, ConnectorName = "Inlet Port #" + (i + 1) };
+					GraphicObject.InputConnectors.Add(inletport);
+					var outletport = new ConnectionPoint() { Position = new WELNOLIO.DrawingTools.Point.Point(x + w, y + (i + 1) / 10f * h), Type = ConType.ConOut, Direction = ConDir.Right, ConnectorName = "Outlet Port #" + (i + 1) };
+					GraphicObject.OutputConnectors.Add(outletport);
 
 				}
 			}
@@ -245,12 +244,11 @@ namespace WELNOLIO.UnitOperations
 				File.Delete(ImagePath);
 			}
 			catch { }
-			var p = new SKPaint()
+			using (var paint = new SKPaint()
 			{
 				IsAntialias = GlobalSettings.Settings.DrawingAntiAlias,
 				FilterQuality = SKFilterQuality.High
-			};
-			using (var paint = p)
+			})
 			{
 				canvas.DrawImage(Image, new SKRect(GraphicObject.X, GraphicObject.Y, GraphicObject.X + GraphicObject.Width, GraphicObject.Y + GraphicObject.Height), paint);
 			}
@@ -353,25 +351,25 @@ namespace WELNOLIO.UnitOperations
 			layout.CreateAndAddEmptySpace();
 
 			var doccontrol = new DocumentControl();
-			var page0 = Common.GetDefaultContainer();
-			var page2 = Common.GetDefaultContainer();
-            var page3 = Common.GetDefaultContainer();
+			var settingslayout = Common.GetDefaultContainer();
+			var pipesettingslayout = Common.GetDefaultContainer();
+            var thermallayout = Common.GetDefaultContainer();
 
             // Only IPOPT maps to index 1. Every other solver value shows as Simplex.
-            int sel = ((Solver == NetworkSolver.IPOPT) ? 1 : 0);
-            page0.CreateAndAddDropDownRow("Network Solver", new List<string> { "Simplex", "IPOPT" }, sel, (sender, e) => {
+            int sel = Solver == NetworkSolver.IPOPT ? 1 : 0;
+            settingslayout.CreateAndAddDropDownRow("Network Solver", new List<string> { "Simplex", "IPOPT" }, sel, (sender, e) => {
                 switch (sender.SelectedIndex)
                 {
                     case 0:
-                        Solver = WELNOLIO.UnitOperations.PipeNetwork.Classes.NetworkSolver.Simplex;
+                        Solver = NetworkSolver.Simplex;
                         break;
                     case 1:
-                        Solver = WELNOLIO.UnitOperations.PipeNetwork.Classes.NetworkSolver.IPOPT;
+                        Solver = NetworkSolver.IPOPT;
                         break;
                     default: break;
                 }
             });
-			page0.CreateAndAddTextBoxRow("N0", "Maximum Iterations", SolverMaxIterations, (arg3, ev) =>
+			settingslayout.CreateAndAddTextBoxRow("N0", "Maximum Iterations", SolverMaxIterations, (arg3, ev) =>
 			{
 				if (arg3.Text.IsValidDoubleExpression())
 				{
@@ -385,7 +383,7 @@ namespace WELNOLIO.UnitOperations
 					arg3.TextColor = Colors.Red;
 				}
 			});
-			page0.CreateAndAddTextBoxRow(nf, "Convergence Tolerance", SolverRelativeErrorTolerance, (arg3, ev) =>
+			settingslayout.CreateAndAddTextBoxRow(nf, "Convergence Tolerance", SolverRelativeErrorTolerance, (arg3, ev) =>
 			{
 				if (arg3.Text.IsValidDoubleExpression())
 				{
@@ -397,21 +395,21 @@ namespace WELNOLIO.UnitOperations
 					arg3.TextColor = Colors.Red;
 				}
 			});
-			page0.CreateAndAddEmptySpace();
-			page0.CreateAndAddEmptySpace();
-			page0.CreateAndAddCheckBoxRow("Reinitialize Internal Streams", InitializeStreams, (arg2, ev) =>
+			settingslayout.CreateAndAddEmptySpace();
+			settingslayout.CreateAndAddEmptySpace();
+			settingslayout.CreateAndAddCheckBoxRow("Reinitialize Internal Streams", InitializeStreams, (arg2, ev) =>
 			{
 				InitializeStreams = arg2.Checked.GetValueOrDefault();
 			});
 			// The list order must match the FlowPackage enum order, because the selected index is
 			// cast directly.
-			page2.CreateAndAddDropDownRow("Pressure Drop Calculation Model", new List<string> { "Beggs & Brill", "Lockhart & Martinelli", "Petalas & Aziz" }, (int)PipeDefaultPressureDropCorrelation, (sender, e) =>
+			pipesettingslayout.CreateAndAddDropDownRow("Pressure Drop Calculation Model", new List<string> { "Beggs & Brill", "Lockhart & Martinelli", "Petalas & Aziz" }, (int)PipeDefaultPressureDropCorrelation, (sender, e) =>
 			{
 				PipeDefaultPressureDropCorrelation = (FlowPackage)sender.SelectedIndex;
 			});
 			// The text box shows the value in the selected unit system, and entries are converted
 			// back to SI. Invalid text leaves the stored value unchanged and turns red.
-			page2.CreateAndAddTextBoxRow(nf, "Pressure Convergence Tolerance (" + su.deltaP + ")", SharedClasses.SystemsOfUnits.Converter.ConvertFromSI(su.deltaP, PipeDefaultPressureTolerance), (arg3, ev) =>
+			pipesettingslayout.CreateAndAddTextBoxRow(nf, "Pressure Convergence Tolerance (" + su.deltaP + ")", SharedClasses.SystemsOfUnits.Converter.ConvertFromSI(su.deltaP, PipeDefaultPressureTolerance), (arg3, ev) =>
 			{
 				if (arg3.Text.IsValidDoubleExpression())
 				{
@@ -423,7 +421,7 @@ namespace WELNOLIO.UnitOperations
 					arg3.TextColor = Colors.Red;
 				}
 			});
-			page2.CreateAndAddTextBoxRow(nf, "Temperature Convergence Tolerance (" + su.deltaT + ")", SharedClasses.SystemsOfUnits.Converter.ConvertFromSI(su.deltaT, PipeDefaultTemperatureTolerance), (arg3, ev) =>
+			pipesettingslayout.CreateAndAddTextBoxRow(nf, "Temperature Convergence Tolerance (" + su.deltaT + ")", SharedClasses.SystemsOfUnits.Converter.ConvertFromSI(su.deltaT, PipeDefaultTemperatureTolerance), (arg3, ev) =>
 			{
 				if (arg3.Text.IsValidDoubleExpression())
 				{
@@ -435,21 +433,21 @@ namespace WELNOLIO.UnitOperations
 					arg3.TextColor = Colors.Red;
 				}
 			});
-			page2.CreateAndAddEmptySpace();
-			page2.CreateAndAddEmptySpace();
-			page2.CreateAndAddCheckBoxRow("Include Joule-Thomson Effect", PipeDefaultIncludeEmulsionEffect, (arg2, ev) =>
+			pipesettingslayout.CreateAndAddEmptySpace();
+			pipesettingslayout.CreateAndAddEmptySpace();
+			pipesettingslayout.CreateAndAddCheckBoxRow("Include Joule-Thomson Effect", PipeDefaultIncludeEmulsionEffect, (arg2, ev) =>
 			{
 				PipeDefaultIncludeEmulsionEffect = arg2.Checked.GetValueOrDefault();
 			});
-			new WELNOLIO.UI.Desktop.Editors.PipeThermalProfile(this, GlobalPipeThermalProperties, page3);
+			new WELNOLIO.UI.Desktop.Editors.PipeThermalProfile(this, GlobalPipeThermalProperties, thermallayout);
 
-			var page0x = new DocumentPage() { Text = "Settings", Closable = false, Content = page0 };
-			var page1 = new DocumentPage() { Text = "Default Pipe Settings", Closable = false, Content = page2 };
-			var page2x = new DocumentPage() { Text = "Default Pipe Thermal Profile", Closable = false, Content = new Scrollable() { Content = page3 } };
+			var settingspage = new DocumentPage() { Text = "Settings", Closable = false, Content = settingslayout };
+			var pipesettingspage = new DocumentPage() { Text = "Default Pipe Settings", Closable = false, Content = pipesettingslayout };
+			var thermalpage = new DocumentPage() { Text = "Default Pipe Thermal Profile", Closable = false, Content = new Scrollable() { Content = thermallayout } };
 
-			doccontrol.Pages.Add(page0x);
-			doccontrol.Pages.Add(page1);
-			doccontrol.Pages.Add(page2x);
+			doccontrol.Pages.Add(settingspage);
+			doccontrol.Pages.Add(pipesettingspage);
+			doccontrol.Pages.Add(thermalpage);
 
 			doccontrol.Height = 400;
 
@@ -518,8 +516,8 @@ namespace WELNOLIO.UnitOperations
 		public override bool LoadData(List<XElement> data)
 		{
 			XMLSerializer.XMLSerializer.Deserialize(this, data);
-			var data2 = data.Where(x => x.Name == "NetworkGraphicObjects").FirstOrDefault().Elements().ToList();
-			AddGraphicObjects(data2);
+			var graphicdata = data.Where(x => x.Name == "NetworkGraphicObjects").FirstOrDefault().Elements().ToList();
+			AddGraphicObjects(graphicdata);
 			foreach (var xel in data.Where(x => x.Name == "NetworkObjects").FirstOrDefault().Elements().ToList())
 			{
 				var id = xel.Element("Name").Value;
@@ -590,14 +588,14 @@ namespace WELNOLIO.UnitOperations
 					obj.LoadData(xel.Elements().ToList());
 					// The template whose display description matches is bound to the object just
 					// long enough for CreateConnectors to build its connector set, then unbound.
-					var tcs = ObjectList.Values.Where((x) => (x.GetDisplayDescription() == obj.Description)).FirstOrDefault();
-					if (tcs != null)
+					var template = ObjectList.Values.Where((x) => (x.GetDisplayDescription() == obj.Description)).FirstOrDefault();
+					if (template != null)
 					{
-						obj.Owner = tcs;
-						tcs.GraphicObject = obj;
+						obj.Owner = template;
+						template.GraphicObject = obj;
 						obj.CreateConnectors(0, 0);
 						obj.Owner = null;
-						tcs.GraphicObject = null;
+						template.GraphicObject = null;
 					}
 					DiagramSurface.DrawingObjects.Add(obj);
 					NetworkGraphicObjects.Add(obj.Name, obj);
@@ -621,10 +619,10 @@ namespace WELNOLIO.UnitOperations
 							int i = 0;
 							foreach (XElement xel2 in xel.Element("InputConnectors").Elements())
 							{
-								if (bool.Parse(xel2.Attribute("IsAttached").Value) == true)
+								if (bool.Parse(xel2.Attribute("IsAttached").Value))
 								{
 									obj.InputConnectors[i].ConnectorName = xel2.Attribute("AttachedFromObjID").Value + "|" + xel2.Attribute("AttachedFromConnIndex").Value;
-									obj.InputConnectors[i].Type = WELNOLIO.Interfaces.Enums.GraphicObjects.ConType.ConIn;
+									obj.InputConnectors[i].Type = ConType.ConIn;
 								}
 								i++;
 							}
@@ -649,7 +647,7 @@ namespace WELNOLIO.UnitOperations
 						{
 							foreach (XElement xel2 in xel.Element("OutputConnectors").Elements())
 							{
-								if (bool.Parse(xel2.Attribute("IsAttached").Value) == true)
+								if (bool.Parse(xel2.Attribute("IsAttached").Value))
 								{
 									var objToID = xel2.Attribute("AttachedToObjID").Value;
 									if (objToID != "")
@@ -664,12 +662,12 @@ namespace WELNOLIO.UnitOperations
 										}
 										try
 										{
-											var tag = obj2.InputConnectors.Cast<IConnectionPoint>().Where(cp2 => cp2.ConnectorName.Split('|')[0] == obj.Name).FirstOrDefault();
-											if (tag == null)
-												tag = obj2.InputConnectors.Cast<IConnectionPoint>().Where(cp2 => cp2.ConnectorName.Split('|')[0] == xel2.Attribute("AttachedToObjID").Value).FirstOrDefault();
-											if (tag != null)
+											var inputport = obj2.InputConnectors.Cast<IConnectionPoint>().Where(cp2 => cp2.ConnectorName.Split('|')[0] == obj.Name).FirstOrDefault();
+											if (inputport == null)
+												inputport = obj2.InputConnectors.Cast<IConnectionPoint>().Where(cp2 => cp2.ConnectorName.Split('|')[0] == xel2.Attribute("AttachedToObjID").Value).FirstOrDefault();
+											if (inputport != null)
 											{
-												index = int.Parse(tag.ConnectorName.Split('|')[1]);
+												index = int.Parse(inputport.ConnectorName.Split('|')[1]);
 											}
 										}
 										catch { }
@@ -758,9 +756,9 @@ namespace WELNOLIO.UnitOperations
 
             // This snapshot of the whole network is taken before anything changes, so a failing
             // solve can restore it in the catch block below.
-            List<XElement> xel = SaveData();
+            List<XElement> networkbackup = SaveData();
 
-			List<List<XElement>> xel2 = new List<List<XElement>>();
+			List<List<XElement>> sourcebackups = new List<List<XElement>>();
 
 			// This throws before any stream is touched when the count of boundary specs does not
 			// match the count of sources and sinks.
@@ -769,11 +767,10 @@ namespace WELNOLIO.UnitOperations
 			var inlets = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Source).Select(x3 => (Source)x3).ToList();
 			var outlets = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Sink).Select(x3 => (Sink)x3).ToList();
 			var nodes = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Node).Select(x3 => (Node)x3).ToList();
-			var equipment = NetworkObjects.Values.ToList().Select(x => (ISimulationObject)x).Where(x2 => ((INetworkObject)x2).NetworkObjType != NetworkObjectType.Node && ((INetworkObject)x2).NetworkObjType != NetworkObjectType.FlowSheetObject && ((INetworkObject)x2).NetworkObjType != NetworkObjectType.Sink).ToList();
 
 			foreach (Source so in inlets)
 			{
-				xel2.Add(((MaterialStream)FlowSheet.SimulationObjects[so.AssociatedMaterialStream]).SaveData());
+				sourcebackups.Add(((MaterialStream)FlowSheet.SimulationObjects[so.AssociatedMaterialStream]).SaveData());
 			}
 
 			var limits = GetLimits();
@@ -789,7 +786,7 @@ namespace WELNOLIO.UnitOperations
 			// uses it as the template and flow basis for all node streams.
 			if (InitializeStreams)
 			{
-				var vaz = 0.0;
+				var totalmassflow = 0.0;
 				MaterialStream totalinlet = null;
 				foreach (Source so in inlets)
 				{
@@ -802,26 +799,26 @@ namespace WELNOLIO.UnitOperations
 					{
 						case BoundarySpecification.Pressure:
 						case BoundarySpecification.None:
-							vaz += ms.GetMassFlow();
+							totalmassflow += ms.GetMassFlow();
 							break;
 						case BoundarySpecification.MassFlow:
 						case BoundarySpecification.PressureAndMassFlow:
-							vaz += so.MassFlowSpec;
+							totalmassflow += so.MassFlowSpec;
 							break;
 						case BoundarySpecification.MolarFlow:
 						case BoundarySpecification.PressureAndMolarFlow:
 							// Molar specs are converted with molar weight ÷ 1000. Example: 100
 							// mol/s at 18 g/mol counts as 1.8 kg/s.
-							vaz += so.MolarFlowSpec / 1000 * ms.GetPhase("Overall").Properties.molecularWeight.GetValueOrDefault();
+							totalmassflow += so.MolarFlowSpec / 1000 * ms.GetPhase("Overall").Properties.molecularWeight.GetValueOrDefault();
 							break;
 						case BoundarySpecification.VolumetricFlow:
 						case BoundarySpecification.PressureAndVolumetricFlow:
-							vaz += so.VolumetricFlowSpec * ms.GetPhase("Overall").Properties.density.GetValueOrDefault();
+							totalmassflow += so.VolumetricFlowSpec * ms.GetPhase("Overall").Properties.density.GetValueOrDefault();
 							break;
 					}
 				}
 
-				totalinlet.SetMassFlow(vaz);
+				totalinlet.SetMassFlow(totalmassflow);
 				SetupStreamForCalc(totalinlet);
 				totalinlet.SpecType = StreamSpec.Pressure_and_Enthalpy;
 				totalinlet.Calculate();
@@ -837,9 +834,9 @@ namespace WELNOLIO.UnitOperations
 						{
 							if (cp.AttachedConnector.AttachedFrom.Owner is Source)
 							{
-								var obf = (Source)cp.AttachedConnector.AttachedFrom.Owner;
-								var mat1 = (MaterialStream)FlowSheet.SimulationObjects[obf.AssociatedMaterialStream];
-								no.InletMaterialStreams.Add(i, (MaterialStream)mat1.CloneXML());
+								var source = (Source)cp.AttachedConnector.AttachedFrom.Owner;
+								var sourcestream = (MaterialStream)FlowSheet.SimulationObjects[source.AssociatedMaterialStream];
+								no.InletMaterialStreams.Add(i, (MaterialStream)sourcestream.CloneXML());
 							}
 							else
 							{
@@ -1025,12 +1022,11 @@ namespace WELNOLIO.UnitOperations
 			vars = vars.Select(g => Math.Log(g + 1.0e-10)).ToList();
 			varsmin = varsmin.Select(l => Math.Log(l + 1.0e-10)).ToList();
 			varsmax = varsmax.Select(u => Math.Log(u + 1.0e-10)).ToList();
-			double[] x0 = vars.ToArray();
 			var boundvars = new List<OptBoundVariable>();
 			var j = 0;
-			foreach (var var in vars)
+			foreach (var value in vars)
 			{
-				boundvars.Add(new OptBoundVariable(var, varsmin[j], varsmax[j]));
+				boundvars.Add(new OptBoundVariable(value, varsmin[j], varsmax[j]));
 				j += 1;
 			}
 
@@ -1043,7 +1039,6 @@ namespace WELNOLIO.UnitOperations
 
 			totalerror = 0.0;
 			preverror = 0.0;
-			var tinic = DateTime.Now;
 
 			try
 			{
@@ -1077,11 +1072,11 @@ namespace WELNOLIO.UnitOperations
 				NetworkObjects.Clear();
 				NetworkGraphicObjects.Clear();
 				DiagramSurface.DrawingObjects.Clear();
-				LoadData(xel);
+				LoadData(networkbackup);
 				int c = 0;
 				foreach (Source so in inlets)
 				{
-					((BaseClass)(MaterialStream)FlowSheet.SimulationObjects[so.AssociatedMaterialStream]).LoadData(xel2[c]);
+					((MaterialStream)FlowSheet.SimulationObjects[so.AssociatedMaterialStream]).LoadData(sourcebackups[c]);
 					c++;
 				}
 				throw ex;
@@ -1093,11 +1088,11 @@ namespace WELNOLIO.UnitOperations
 			{
 				var ninlet = (Node)so.GraphicObject.OutputConnectors[0].AttachedConnector.AttachedTo.Owner;
 				int i = so.GraphicObject.OutputConnectors[0].AttachedConnector.AttachedToConnectorIndex;
-				var mat1 = ninlet.InletMaterialStreams[i];
+				var nodestream = ninlet.InletMaterialStreams[i];
 				var ms = (MaterialStream)FlowSheet.SimulationObjects[so.AssociatedMaterialStream];
 				// Source streams take the solved state of the node inlet streams, because a
 				// source's free variables (flow or pressure) live on those clones.
-				ms.AssignFromPhase(WELNOLIO.Interfaces.Enums.PhaseLabel.Mixture, mat1);
+				ms.AssignFromPhase(PhaseLabel.Mixture, nodestream);
 				ms.SetFlowsheet(FlowSheet);
 				ms.PropertyPackage.CurrentMaterialStream = ms;
 				ms.SpecType = StreamSpec.Pressure_and_Enthalpy;
@@ -1112,11 +1107,11 @@ namespace WELNOLIO.UnitOperations
 			{
 				var noutlet = (Node)si.GraphicObject.InputConnectors[0].AttachedConnector.AttachedFrom.Owner;
 				int i = si.GraphicObject.InputConnectors[0].AttachedConnector.AttachedFromConnectorIndex;
-				var mat1 = noutlet.OutletMaterialStreams[i];
+				var nodestream = noutlet.OutletMaterialStreams[i];
 				var ms = (MaterialStream)FlowSheet.SimulationObjects[si.AssociatedMaterialStream];
 				ms.SetFlowsheet(FlowSheet);
 				ms.PropertyPackage.CurrentMaterialStream = ms;
-				ms.AssignFromPhase(PhaseLabel.Mixture, mat1);
+				ms.AssignFromPhase(PhaseLabel.Mixture, nodestream);
 				ms.SpecType = StreamSpec.Pressure_and_Enthalpy;
 			}
 
@@ -1179,7 +1174,6 @@ namespace WELNOLIO.UnitOperations
 			var inlets = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Source).Select(x3 => (Source)x3).ToList();
 			var outlets = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Sink).Select(x3 => (Sink)x3).ToList();
 			var nodes = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Node).Select(x3 => (Node)x3).ToList();
-			var equipment = NetworkObjects.Values.ToList().Select(x => (ISimulationObject)x).Where(x2 => ((INetworkObject)x2).NetworkObjType != NetworkObjectType.Node && ((INetworkObject)x2).NetworkObjType != NetworkObjectType.FlowSheetObject && ((INetworkObject)x2).NetworkObjType != NetworkObjectType.Sink).ToList();
 
 			// j walks vars in the order Calculate appended them: first the entries for each
 			// source, in the order of inlets, then one per-compound flow for each attached outlet
@@ -1271,26 +1265,26 @@ namespace WELNOLIO.UnitOperations
 						if (cp.IsAttached)
 						{
 							var ms1 = no.OutletMaterialStreams[n];
-							var x1 = 0.0; var x2 = 0.0;
+							var totalmass = 0.0; var totalmolar = 0.0;
 							foreach (var c in ms1.GetPhase("Overall").Compounds.Values)
 							{
 								// Compound flows come back as exp(v) × maxW. The molar flow
 								// follows from kg/s ÷ (g/mol) × 1000. Example: 0.018 kg/s of a
 								// compound with molar weight 18 gives 1 mol/s.
-								c.MassFlow = (Math.Exp(vars[j]) < 0.0 ? -Math.Exp(vars[j]) * maxW : Math.Exp(vars[j]) * maxW);
+								c.MassFlow = Math.Exp(vars[j]) * maxW;
 								c.MolarFlow = c.MassFlow / c.ConstantProperties.Molar_Weight * 1000;
-								x1 += c.MassFlow.GetValueOrDefault();
-								x2 += c.MolarFlow.GetValueOrDefault();
+								totalmass += c.MassFlow.GetValueOrDefault();
+								totalmolar += c.MolarFlow.GetValueOrDefault();
 								j += 1;
 							}
 							// Fractions are rebuilt only after every compound flow of this outlet
-							// has been set, because x1 and x2 are totals over all of them.
+							// has been set, because totalmass and totalmolar are totals over all of them.
 							foreach (var c in ms1.GetPhase("Overall").Compounds.Values)
 							{
-								c.MassFraction = c.MassFlow / x1;
-								c.MoleFraction = c.MolarFlow / x2;
+								c.MassFraction = c.MassFlow / totalmass;
+								c.MoleFraction = c.MolarFlow / totalmolar;
 							}
-							ms1.SetMassFlow(x1);
+							ms1.SetMassFlow(totalmass);
 						}
 						n++;
 					}
@@ -1310,11 +1304,11 @@ namespace WELNOLIO.UnitOperations
 				try
 				{
 					obj0.Calculated = false;
-					((GraphicObject)obj0.GraphicObject).Calculated = false;
+					obj0.GraphicObject.Calculated = false;
 					obj0.Calculate();
 					obj0.LastUpdated = DateTime.Now;
 					obj0.Calculated = true;
-					((GraphicObject)obj0.GraphicObject).Calculated = true;
+					obj0.GraphicObject.Calculated = true;
 				}
 				catch (Exception ex)
 				{
@@ -1408,15 +1402,13 @@ namespace WELNOLIO.UnitOperations
 
 			foreach (Source so in inlets)
 			{
-				var bo = (BaseClass)so;
-				bo.Calculated = true;
-				bo.GraphicObject.Calculated = true;
+				so.Calculated = true;
+				so.GraphicObject.Calculated = true;
 			}
 			foreach (Sink si in outlets)
 			{
-				var bo = (BaseClass)si;
-				bo.Calculated = true;
-				bo.GraphicObject.Calculated = true;
+				si.Calculated = true;
+				si.GraphicObject.Calculated = true;
 			}
 
 			totalerror += mbal + pbal + ebal;
@@ -1427,7 +1419,7 @@ namespace WELNOLIO.UnitOperations
 			{
 				iteration += 1;
 				// This reports progress on every 10th counted iteration: 10, 20, 30 and so on.
-				if (Math.IEEERemainder(iteration, 10) == 0)
+				if (iteration % 10 == 0)
 				{
 					FlowSheet.ShowMessage(string.Format("{0}: Network Solver iteration #{1}, error: {2} (tolerance: {3})", GraphicObject.Tag, iteration, totalerror, SolverRelativeErrorTolerance), IFlowsheet.MessageType.Information);
 					FlowSheet.UpdateInterface();
@@ -1448,9 +1440,9 @@ namespace WELNOLIO.UnitOperations
 		{
 			jacobian = true;
 			double h = 0.01d;
-			double[] grad = new double[x.Length - 1 + 1];
-			double[] xd = new double[x.Length - 1 + 1];
-			double[] xa = new double[x.Length - 1 + 1];
+			double[] grad = new double[x.Length];
+			double[] xplus = new double[x.Length];
+			double[] xminus = new double[x.Length];
 			int i;
 			double f_plus, f_minus;
 			for (i = 0; i <= x.Length - 1; i++)
@@ -1458,22 +1450,22 @@ namespace WELNOLIO.UnitOperations
 				int j;
 				for (j = 0; j <= x.Length - 1; j++)
 				{
-					xd[j] = x[j];
-					xa[j] = x[j];
+					xplus[j] = x[j];
+					xminus[j] = x[j];
 				}
 				if (x[i] != 0d)
 				{
-					xd[i] = x[i] * (1d + h);
-					xa[i] = x[i] * (1d - h);
+					xplus[i] = x[i] * (1d + h);
+					xminus[i] = x[i] * (1d - h);
 				}
 				else
 				{
-					xd[i] = x[i] + h;
-					xa[i] = x[i] - h;
+					xplus[i] = x[i] + h;
+					xminus[i] = x[i] - h;
 				}
-				f_plus = FunctionValue(xd);
-				f_minus = FunctionValue(xa);
-				grad[i] = (f_minus - f_plus) / (xa[i] - xd[i]);
+				f_plus = FunctionValue(xplus);
+				f_minus = FunctionValue(xminus);
+				grad[i] = (f_minus - f_plus) / (xminus[i] - xplus[i]);
 			}
 			jacobian = false;
 			return grad;
@@ -1488,32 +1480,31 @@ namespace WELNOLIO.UnitOperations
 		{
 			double h = 0.001d;
 			double[] gplus = null, gminus = null;
-			double[] hess = new double[x.Length * x.Length - 1 + 1];
-			double[] xd = new double[x.Length - 1 + 1];
-			double[] xa = new double[x.Length - 1 + 1];
+			double[] hess = new double[x.Length * x.Length];
+			double[] xplus = new double[x.Length];
+			double[] xminus = new double[x.Length];
 			int j, i, k = 0;
-			k = 0;
 			for (i = 0; i <= x.Length - 1; i++)
 			{
 				for (j = 0; j <= x.Length - 1; j++)
 				{
-					// Assumes they initial guesses are scaled to one.
+					// Assumes the initial guesses are scaled to one.
 					if (i != j)
 					{
-						xd[j] = x[j];
-						xa[j] = x[j];
+						xplus[j] = x[j];
+						xminus[j] = x[j];
 					}
 					else
 					{
-						xd[j] = x[j] * (1 + h);
-						xa[j] = x[j] * (1 - h);
+						xplus[j] = x[j] * (1 + h);
+						xminus[j] = x[j] * (1 - h);
 					}
 				}
-				gplus = FunctionGradient(xd);
-				gminus = FunctionGradient(xa);
+				gplus = FunctionGradient(xplus);
+				gminus = FunctionGradient(xminus);
 				for (j = 0; j <= x.Length - 1; j++)
 				{
-					hess[k] = (gplus[j] - gminus[j]) / (xd[i] - xa[i]);
+					hess[k] = (gplus[j] - gminus[j]) / (xplus[i] - xminus[i]);
 					if (double.IsNaN(hess[k]))
 						hess[k] = 0.0;
 					k += 1;
@@ -1533,7 +1524,7 @@ namespace WELNOLIO.UnitOperations
 
 			var inlets = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Source).Select(x3 => (Source)x3).ToList();
 			var outlets = NetworkObjects.Values.ToList().Select(x => (INetworkObject)x).Where(x2 => x2.NetworkObjType == NetworkObjectType.Sink).Select(x3 => (Sink)x3).ToList();
-			int count = 0, count2 = 0;
+			int sourcespecs = 0, sinkspecs = 0;
 			foreach (Source so in inlets)
 			{
 				switch (so.BoundarySpec)
@@ -1542,12 +1533,12 @@ namespace WELNOLIO.UnitOperations
 					case BoundarySpecification.MassFlow:
 					case BoundarySpecification.MolarFlow:
 					case BoundarySpecification.VolumetricFlow:
-						count += 1;
+						sourcespecs += 1;
 						break;
 					case BoundarySpecification.PressureAndMassFlow:
 					case BoundarySpecification.PressureAndMolarFlow:
 					case BoundarySpecification.PressureAndVolumetricFlow:
-						count += 2;
+						sourcespecs += 2;
 						break;
 					case BoundarySpecification.None:
 						break;
@@ -1561,18 +1552,18 @@ namespace WELNOLIO.UnitOperations
 					case BoundarySpecification.MassFlow:
 					case BoundarySpecification.MolarFlow:
 					case BoundarySpecification.VolumetricFlow:
-						count2 += 1;
+						sinkspecs += 1;
 						break;
 					case BoundarySpecification.PressureAndMassFlow:
 					case BoundarySpecification.PressureAndMolarFlow:
 					case BoundarySpecification.PressureAndVolumetricFlow:
-						count2 += 2;
+						sinkspecs += 2;
 						break;
 					case BoundarySpecification.None:
 						break;
 				}
 			}
-			var diff = (inlets.Count + outlets.Count) - count - count2;
+			var diff = (inlets.Count + outlets.Count) - sourcespecs - sinkspecs;
 			if (diff < 0)
 			{
 				throw new Exception("The network is overspecified. Check all Sink and Source specs.");
@@ -1647,7 +1638,7 @@ namespace WELNOLIO.UnitOperations
 			var objectorder = new Dictionary<int, List<string>>();
 			var objectorder2 = new Dictionary<int, List<string>>();
 			var objstocalculate = new List<string>();
-			int j = 0, c2 = 0;
+			int j = 0, lastlevel = 0;
 			objectorder.Add(0, new List<string>());
 			foreach (ISimulationObject so in NetworkObjects.Values)
 			{
@@ -1660,7 +1651,7 @@ namespace WELNOLIO.UnitOperations
 				if (objectorder[j - 1].Count <= 0 || k > 1000)
 					break;
 				objectorder.Add(j, new List<string>());
-				c2 = j;
+				lastlevel = j;
 				foreach (string nstr1 in objectorder[j - 1])
 				{
 					foreach (var cp in NetworkObjects[nstr1].GraphicObject.InputConnectors)
@@ -1677,18 +1668,18 @@ namespace WELNOLIO.UnitOperations
 					}
 				}
 			} while (true);
-			j = c2;
+			j = lastlevel;
 			do
 			{
 				if (!objectorder.ContainsKey(j))
 					break;
-				objectorder2.Add(c2 - j, new List<string>(objectorder[j].ToArray()));
+				objectorder2.Add(lastlevel - j, new List<string>(objectorder[j].ToArray()));
 				foreach (string nstr in objectorder[j])
 				{
 					if (!objstocalculate.Contains(nstr))
 						objstocalculate.Add(nstr);
 					else
-						objectorder2[c2 - j].Remove(nstr);
+						objectorder2[lastlevel - j].Remove(nstr);
 				}
 				j -= 1;
 			} while (true);
@@ -1727,8 +1718,8 @@ namespace WELNOLIO.UnitOperations
 		/// </summary>
 		public bool eval_jac_g(int n, double[] x, bool new_x, int m, int nele_jac, out int[] iRow, out int[] jCol, out double[] values)
 		{
-			var rows = new int[nele_jac - 1 + 1];
-			var cols = new int[nele_jac - 1 + 1];
+			var rows = new int[nele_jac];
+			var cols = new int[nele_jac];
 			int i;
 			for (i = 0; i <= m - 1; i++)
 			{
@@ -1739,7 +1730,7 @@ namespace WELNOLIO.UnitOperations
 			}
 			iRow = rows;
 			jCol = cols;
-			var vals = new double[nele_jac - 1 + 1];
+			var vals = new double[nele_jac];
 			for (i = 0; i <= nele_jac - 1; i++)
 				vals[i] = -1.0;
 			values = vals;
@@ -1748,7 +1739,7 @@ namespace WELNOLIO.UnitOperations
 
 		public bool eval_h(int n, double[] x, bool new_x, double obj_factor, int m, double[] lambda, bool new_lambda, int nele_hess, out int[] iRow, out int[] jCol, out double[] values)
 		{
-			int[] rows = new int[nele_hess - 1 + 1], cols = new int[nele_hess - 1 + 1];
+			int[] rows = new int[nele_hess], cols = new int[nele_hess];
 			iRow = rows;
 			jCol = cols;
 			values = FunctionHessian(x);
